@@ -70,13 +70,13 @@ namespace ttc2ttf
             uint a = (uint)bu[p] << 24;
             a = a + ((uint)bu[p + 1] << 16);
             a = a + ((uint)bu[p + 2] << 8);
-            a = a + (uint)bu[p + 3];
+            a = a + bu[p + 3];
             return a;
         }
         public ushort getushort(int p)
         {
             ushort a = (ushort)(bu[p] << 8);
-            a = (ushort)(a + (ushort)bu[p + 1]);
+            a = (ushort)(a + bu[p + 1]);
             return a;
         }
 
